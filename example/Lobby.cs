@@ -229,6 +229,16 @@ public class Lobby
     }
 
     /// <summary>
+    /// The player turns to the item and presses grab; then the frames of the grab animation run.
+    /// </summary>
+    public static void Grab(PlayerControllerB player, GrabbableObject item)
+    {
+        LookAt(player, item.transform.position);
+        player.BeginGrabObject();
+        Frames.Run(5);
+    }
+
+    /// <summary>
     /// Runs frames until the condition holds, at most seconds long; true when it held.
     /// </summary>
     public static bool RunUntil(Func<bool> condition, float seconds)

@@ -73,9 +73,7 @@ Console.WriteLine("A slot mask after the end is handled: "
 void Grab(GrabbableObject phantom)
 {
     me.transform.position = phantom.transform.position - new Vector3(0f, 0.5f, 1.5f);
-    Lobby.LookAt(me, phantom.transform.position);
-    me.BeginGrabObject();
-    Frames.Run(5);
+    Lobby.Grab(me, phantom);
     Console.WriteLine("Grabbed " + phantom.name + "; slot switches sent to the server: " + string.Join(", ", me.slotSwitchesSent)
         + "; sounds: " + string.Join(", ", me.itemAudio.played.Select(c => c.name)));
     ShowSlots();

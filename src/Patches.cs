@@ -94,10 +94,14 @@ internal static class PlayerPatches
             return true;
         }
 
-        // Nothing is dropped while a grab is still animating.
+        // Nothing is dropped while a grab is still animating; the drop waits for its end.
         if (!__instance.isGrabbingObjectAnimation)
         {
             Phantoms.Drop(__instance, __instance.currentlyHeldObjectServer);
+        }
+        else
+        {
+            __instance.queueDiscardObject = true;
         }
         // False even mid-animation, so the real drop code never sees a phantom.
         return false;

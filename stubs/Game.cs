@@ -286,7 +286,7 @@ namespace GameNetcodeStuff
 
         // Props on layer 6, the facility's walls on layer 8.
         private int interactableObjectsMask = (1 << 6) | (1 << 8);
-        private bool throwingObject;
+        private bool throwingObject = false;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
