@@ -229,10 +229,12 @@ public class Lobby
     }
 
     /// <summary>
-    /// The player turns to the item and presses grab; then the frames of the grab animation run.
+    /// The player walks up to the item, turns to it and presses grab; then the frames of the grab animation run.
     /// </summary>
     public static void Grab(PlayerControllerB player, GrabbableObject item)
     {
+        Vector3 position = item.transform.position;
+        player.transform.position = new Vector3(position.x, 0f, position.z - 1.5f);
         LookAt(player, item.transform.position);
         player.BeginGrabObject();
         Frames.Run(5);

@@ -72,7 +72,6 @@ Console.WriteLine("A slot mask after the end is handled: "
 
 void Grab(GrabbableObject phantom)
 {
-    me.transform.position = phantom.transform.position - new Vector3(0f, 0.5f, 1.5f);
     Lobby.Grab(me, phantom);
     Console.WriteLine("Grabbed " + phantom.name + "; slot switches sent to the server: " + string.Join(", ", me.slotSwitchesSent)
         + "; sounds: " + string.Join(", ", me.itemAudio.played.Select(c => c.name)));
