@@ -274,8 +274,10 @@ namespace UnityEngine
                 {
                     agent.Move(deltaTime);
                 }
-                foreach (var pending in pendingDestroys.Where(p => p.due <= Time.time + 0.0001f).ToList())
+                // A destroy may ask for more; those due go in the same frame.
+                while (pendingDestroys.Any(p => p.due <= Time.time + 0.0001f))
                 {
+                    var pending = pendingDestroys.First(p => p.due <= Time.time + 0.0001f);
                     pendingDestroys.Remove(pending);
                     Object.DestroyImmediate(pending.obj);
                 }
