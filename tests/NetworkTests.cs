@@ -111,12 +111,12 @@ public class NetworkTests : PluginTest
         Assert.Equal(6, BitConverter.ToInt32(relay.bytes, 8));
 
         PlayerControllerB player = lobby.Players[2];
-        player.currentItemSlot = 1;
-        Lobby.Grab(player, lobby.RealItem);
-        Assert.Same(lobby.RealItem, player.ItemSlots[0]);
         player.currentItemSlot = 3;
         Lobby.Grab(player, Another(lobby, new Vector3(4f, 0f, 2f)));
         Assert.NotNull(player.ItemSlots[3]);
+        player.currentItemSlot = 1;
+        Lobby.Grab(player, lobby.RealItem);
+        Assert.Same(lobby.RealItem, player.ItemSlots[0]);
         GrabbableObject refused = Another(lobby, new Vector3(5f, 0f, 2f));
         Lobby.Grab(player, refused);
         Assert.False(refused.isHeld);
@@ -132,8 +132,8 @@ public class NetworkTests : PluginTest
         Lobby lobby = Lobby.Create(localClientId: 1);
         var messages = lobby.Network.CustomMessagingManager;
         byte[] relay = BitConverter.GetBytes(2UL).Concat(BitConverter.GetBytes(1)).ToArray();
-        messages.Deliver(Slots, 2, BitConverter.GetBytes(15));
         messages.Deliver(Slots, 0, relay);
+        messages.Deliver(Slots, 2, BitConverter.GetBytes(2UL).Concat(BitConverter.GetBytes(15)).ToArray());
         messages.Deliver(Slots, 0, BitConverter.GetBytes(1UL).Concat(BitConverter.GetBytes(1)).ToArray());
         Lobby.Grab(lobby.Players[2], lobby.RealItem);
         Assert.Same(lobby.RealItem, lobby.Players[2].ItemSlots[1]);

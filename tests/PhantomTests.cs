@@ -50,7 +50,7 @@ public class PhantomTests : PluginTest
             Assert.True(phantom.scrapValue >= 1);
         }
         Assign();
-        Assert.Equal(5, lobby.Phantoms.Length);
+        Assert.Equal(phantoms, lobby.Phantoms);
     }
 
     [Fact]
@@ -58,7 +58,9 @@ public class PhantomTests : PluginTest
     {
         Plugin.PhantomCount.Value = 4;
         Afflict();
-        Assert.All(lobby.Phantoms, p => Assert.Contains(Floor(p), UnityEngine.Object.FindObjectsOfType<RandomScrapSpawn>().Select(s => s.transform.position)));
+        // Four free points: the used one and the one beside a real item are skipped.
+        Assert.Equal(new[] { new Vector3(-4f, 0f, 5f), new Vector3(-4f, 0f, 8f), new Vector3(4f, 0f, 5f), new Vector3(4f, 0f, 8f) },
+            lobby.Phantoms.Select(Floor).OrderBy(p => p.x).ThenBy(p => p.z));
         var phantoms = lobby.Phantoms.ToList();
         for (int round = 0; round < 30; round++)
         {
