@@ -190,7 +190,7 @@ public class Lobby
         scanNode.transform.SetParent(body.transform, false);
         scanNode.AddComponent<ScanNodeProperties>().creatureScanID = 4;
         scanNode.AddComponent<Collider>().isTrigger = true;
-        return new SpawnableEnemyWithRarity { enemyType = Named(name, new EnemyType { enemyName = name, enemyPrefab = body }), rarity = 10 };
+        return new SpawnableEnemyWithRarity { enemyType = Named(name, new EnemyType { enemyName = name, enemyPrefab = body }) };
     }
 
     private static PlayerControllerB Player(ulong clientId, ulong localClientId)

@@ -35,7 +35,9 @@ me.isInsideFactory = true;
 Grab(lobby.Phantoms.OrderBy(p => Vector3.Distance(p.transform.position, me.transform.position)).First());
 
 Console.WriteLine("== The player drops it");
+GrabbableObject dropped = me.currentlyHeldObjectServer;
 me.DiscardHeldObject();
+Console.WriteLine(dropped.name + " lies on the floor at " + dropped.transform.position + ", held: " + dropped.isHeld);
 ShowSlots();
 ShowSent();
 
@@ -67,6 +69,7 @@ Console.WriteLine("Phantoms left: " + lobby.Phantoms.Length + ", real items left
 Console.WriteLine("== The lobby ends");
 UnityEngine.Object.Destroy(lobby.Round.gameObject);
 Frames.Run();
+lobby.Network.Shutdown();
 Console.WriteLine("A slot mask after the end is handled: "
     + lobby.Network.CustomMessagingManager.Deliver("Schizo.Slots", 2, BitConverter.GetBytes(6)));
 

@@ -12,7 +12,6 @@ using UnityEngine.UI;
 public enum ScreenShakeType
 {
     Small,
-    Big,
 }
 
 public class Item : ScriptableObject
@@ -44,7 +43,6 @@ public class EnemyType : ScriptableObject
 public class SpawnableEnemyWithRarity
 {
     public EnemyType enemyType;
-    public int rarity;
 }
 
 public class SelectableLevel : ScriptableObject

@@ -119,7 +119,6 @@ namespace UnityEngine
             Frames.scene.Add(this);
         }
 
-        public GameObject gameObject => this;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         internal void Attach(Component component)
@@ -590,9 +589,7 @@ namespace UnityEngine
     public enum AnimatorControllerParameterType
     {
         Float = 1,
-        Int = 3,
         Bool = 4,
-        Trigger = 9,
     }
 
     public class AnimatorControllerParameter
