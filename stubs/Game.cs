@@ -70,14 +70,11 @@ public class EnemyAI : NetworkBehaviour
 
 public class SpringManAI : EnemyAI
 {
-    public AudioClip springSound;
 }
 
 public class HoarderBugAI : EnemyAI
 {
     public static List<GameObject> grabbableObjectsInMap = new List<GameObject>();
-
-    public AudioClip[] chitterSounds;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void RefreshGrabbableObjectsInMapList()
