@@ -440,12 +440,12 @@ namespace Schizo
         internal static void DestroyAll()
         {
             // Clear phantoms out of the local player's slots first.
-            PlayerControllerB affliction = Affliction.LocalPlayer;
-            if (affliction != null)
+            PlayerControllerB localPlayer = Affliction.LocalPlayer;
+            if (localPlayer != null)
             {
                 // Runs before the loop because it removes entries from spawned, which must not
                 // change while being enumerated.
-                VanishFromInventory(affliction);
+                VanishFromInventory(localPlayer);
             }
             foreach (GrabbableObject item in spawned)
             {
