@@ -203,7 +203,7 @@ internal static class Monsters
 
             var ai = body.GetComponentInChildren<EnemyAI>(true);
             // Checked before Strip destroys the AI script.
-            bool holds = ai is SpringManAI;
+            bool freezes = ai is SpringManAI;
             var sounds = HarvestSounds(ai);
 
             Strip(body);
@@ -212,7 +212,7 @@ internal static class Monsters
             body.transform.rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
 
             var monster = body.AddComponent<PhantomMonster>();
-            monster.Configure(sounds, holds);
+            monster.Configure(sounds, freezes);
             // Detached with its world position kept, so it survives the holder's destruction
             // below. On an exception, the partly built copy goes with the holder.
             body.transform.SetParent(null, true);
