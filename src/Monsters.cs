@@ -281,7 +281,7 @@ internal static class Monsters
         // Some components can't go while others depend on them, so this is repeated
         // until none are left or a pass removes nothing more.
         int lastCount = int.MaxValue;
-        for (int round = 0; round < 5; round++)
+        for (int pass = 0; pass < 5; pass++)
         {
             var components = new List<MonoBehaviour>();
             foreach (MonoBehaviour behaviour in body.GetComponentsInChildren<MonoBehaviour>(true))
